@@ -16,7 +16,7 @@ namespace ScanAndDecodeCsapi
         /// reachable; a delegate marshaled only as a call argument can be collected while the
         /// library still holds its function pointer.
         /// </summary>
-        private CallBackDelegate delstrmethod;
+        private CallBackDelegate dataCallback;
         public virtual event CallBackDelegate continuousEvent;
         /// <summary>
         /// Runs on whatever thread the native library calls back on; with no subscribers the result
@@ -32,7 +32,7 @@ namespace ScanAndDecodeCsapi
             nHandler = Interop.InteropScanAndDecode.qr_create_gateway();
             // The delegate is built once here, so SetContinuousModeCb must not be called before
             // Create, or null is registered as the callback.
-            delstrmethod = new CallBackDelegate(DataCb);
+            dataCallback = new CallBackDelegate(DataCb);
         }
         /// <summary>
         /// Every other member passes nHandler, so Create must run first; until then the handle is
@@ -49,7 +49,7 @@ namespace ScanAndDecodeCsapi
         public void SetContinuousModeCb(IntPtr Appdata)
         {
             // Registering the same held delegate again does not create a second managed instance.
-            Interop.InteropScanAndDecode.qr_set_continous_mode_callback(nHandler, delstrmethod, Appdata);
+            Interop.InteropScanAndDecode.qr_set_continous_mode_callback(nHandler, dataCallback, Appdata);
         }
         public void UpdateBrightness(Int32 value)
         {
